@@ -126,7 +126,7 @@ namespace DXFconvert
             }
 
             for (int i = 0; i < folders.Count; i++)
-                folders[i] = folders[i].TrimStart('\\', '.');
+                folders[i] = folders[i].TrimStart('\\', '/', '.');
 
             return folders;
         }

@@ -72,6 +72,16 @@ namespace DXFconvert.Tests
             Assert.False(Exists("res/a.png"));
         }
 
+        [Fact]
+        public void AllFoldersReplacesNamedFolders()
+        {
+            Dds("res", "a");
+            Dds("shared0", "b");
+
+            Assert.Contains("Finished processing all folders.", Run("gone --all-folders gone").Screen);
+            Assert.True(Exists("res/a.png") && Exists("shared0/b.png"));
+        }
+
         // Writes dir/FOLDER/NAME.dds for each name: 4x8 pixels, red above blue.
         private void Dds(string folder, params string[] names)
         {
