@@ -82,10 +82,9 @@ namespace DXFconvert
 
                     // Rewrites the line of the previous success message, so the count updates in
                     // place; the blank Trace before the loop, and after each failure, provides
-                    // that line. Under --silent nothing is written, so this moves the cursor up
-                    // over earlier output, and on the top buffer row CursorTop - 1 is negative and
-                    // throws.
-                    Console.SetCursorPosition(Console.WindowLeft, Console.CursorTop - 1);
+                    // that line.
+                    if (!Silent)
+                        Console.SetCursorPosition(Console.WindowLeft, Console.CursorTop - 1);
                     Trace("Successfully converted {0}", ++converted);
                 }
             }

@@ -82,6 +82,20 @@ namespace DXFconvert.Tests
             Assert.True(Exists("res/a.png") && Exists("shared0/b.png"));
         }
 
+        [Fact]
+        public void SilentPrintsOnlyErrors()
+        {
+            Dds("res", "a", "b");
+            Dds("shared0", "c");
+
+            (int code, string screen) = Run("--silent res shared0");
+
+            Assert.Equal(0, code);
+            Assert.Equal("", screen.Trim());
+            Assert.True(Exists("res/a.png") && Exists("res/b.png") && Exists("shared0/c.png"));
+            Assert.Contains("The directory missing does not exist.", Run("--silent missing").Screen);
+        }
+
         // Writes dir/FOLDER/NAME.dds for each name: 4x8 pixels, red above blue.
         private void Dds(string folder, params string[] names)
         {
