@@ -100,10 +100,10 @@ namespace DXFconvert.Tests
         private void Dds(string folder, params string[] names)
         {
             Directory.CreateDirectory(Path.Combine(dir, folder));
-            foreach (string name in names)
+            using (MagickImageCollection halves = new MagickImageCollection { new MagickImage(MagickColors.Red, 4, 4), new MagickImage(MagickColors.Blue, 4, 4) })
+            using (IMagickImage<byte> image = halves.AppendVertically())
             {
-                using (MagickImageCollection halves = new MagickImageCollection { new MagickImage(MagickColors.Red, 4, 4), new MagickImage(MagickColors.Blue, 4, 4) })
-                using (IMagickImage<byte> image = halves.AppendVertically())
+                foreach (string name in names)
                     image.Write(Path.Combine(dir, folder, name + ".dds"), MagickFormat.Dds);
             }
         }
