@@ -82,8 +82,9 @@ namespace DXFconvert
 
                     // Rewrites the line of the previous success message, so the count updates in
                     // place; the blank Trace before the loop, and after each failure, provides
-                    // that line.
-                    if (!Silent)
+                    // that line. With input or output redirected the cursor reads as row 0, and
+                    // each count gets a line of its own.
+                    if (!Silent && Console.CursorTop > 0)
                         Console.SetCursorPosition(Console.WindowLeft, Console.CursorTop - 1);
                     Trace("Successfully converted {0}", ++converted);
                 }

@@ -44,6 +44,10 @@ namespace DXFconvert.Tests
                 IPixelCollection<byte> pixels = png.GetPixels();
                 Assert.Equal(new byte[] { 0, 255 }, new[] { pixels.GetPixel(0, 0).GetChannel(0), pixels.GetPixel(0, 7).GetChannel(0) });
             }
+
+            // With output redirected to a file, each count gets a line of its own.
+            Assert.Equal(0, Run("res > log").Code);
+            Assert.Contains("Successfully converted 1\nSuccessfully converted 2\n", File.ReadAllText(Path.Combine(dir, "log")));
         }
 
         [Fact]
