@@ -126,7 +126,8 @@ namespace DXFconvert
             }
 
             for (int i = 0; i < folders.Count; i++)
-                folders[i] = folders[i].TrimStart('\\', '/', '.');
+                if (folders[i].StartsWith("./") || folders[i].StartsWith(".\\"))
+                    folders[i] = folders[i].Substring(2);
 
             return folders;
         }
